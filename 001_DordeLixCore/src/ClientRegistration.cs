@@ -205,7 +205,8 @@ public static class ClientRegistration
         /// The created list holds keys that did not exist, so rollback can delete them if they are
         /// left empty.
         /// </summary>
-        private readonly List<(string Path, string Name, object? Value, RegistryValueKind Kind)> previous = [], created = [];
+        private readonly List<(string Path, string Name, object? Value, RegistryValueKind Kind)> previous = [];
+        private readonly List<string> created = [];
         private RegistrationReplacement? replacement;
         private bool replacementStarted;
         private readonly bool replaceExisting;
