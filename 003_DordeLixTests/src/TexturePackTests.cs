@@ -1,0 +1,56 @@
+using DordeLix.Core;
+
+namespace DordeLix.Tests;
+
+public class TexturePackTests : IDisposable
+{
+    private readonly Scratch scratch = new();
+    private readonly LauncherPaths paths;
+
+    public TexturePackTests() => paths = new LauncherPaths(scratch.Dir("data"));
+    public void Dispose() => scratch.Dispose();
+
+    private string Pack(string name, params int[] sizes)
+    {
+        for (var i = 0; i < sizes.Length; i++) scratch.Write(Path.Combine(name, "ROM", "1", i + ".DAT"), Data.Filled(sizes[i], i));
+        return Path.Combine(scratch.Root, name);
+    }
+
+    [Fact]
+    public async Task ImportedFolderIsInstalledAndUsedByTheProfile()
+    {
+        using var packs = new TexturePackService(paths);
+        var install = await packs.Import("xiview", Pack("mod", 100, 200));
+
+        Assert.Equal(install.Directory, packs.Installed("xiview", true)!.Directory);
+        Assert.Equal(["ROM/1/0.DAT", "ROM/1/1.DAT"], install.Files.Select(f => f.Path).Order());
+        Assert.Equal(Data.Sha(Data.Filled(200, 1)), install.Files.Single(f => f.Path == "ROM/1/1.DAT").Sha256);
+        var profile = new PlayerProfile { EnabledTexturePacks = { "xiview" } };
+        var runtime = scratch.Dir("runtime");
+        var config = packs.PrepareProfile(profile, runtime);
+        var ini = File.ReadAllText(Path.Combine(runtime, "config", "pivot", config + ".ini"));
+        Assert.Contains("0=" + Path.GetFileName(install.Directory) + "\n", ini);
+        Assert.Contains("root_path=" + packs.PackRoot + "\n", ini);
+    }
+
+    [Fact]
+    public async Task FailedImportKeepsThePreviousInstall()
+    {
+        using var packs = new TexturePackService(paths);
+        var first = await packs.Import("xiview", Pack("old", 100, 100));
+        var changing = Pack("new", 50, 50);
+        // A file that grows after the scan fails its size while it is copied.
+        var grown = false;
+        var watch = new Watch(p =>
+        {
+            if (grown || !p.Message.StartsWith("Installing")) return;
+            grown = true;
+            foreach (var file in Directory.GetFiles(changing, "*.DAT", SearchOption.AllDirectories)) File.AppendAllText(file, "more");
+        });
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => packs.Import("xiview", changing, watch));
+        await Assert.ThrowsAsync<InvalidDataException>(() => packs.Import("xiview", Pack("empty", 10, 0)));
+        Assert.Equal(first.Directory, packs.Installed("xiview", true)!.Directory);
+        Assert.Equal([first.Directory], Directory.GetDirectories(packs.PackRoot));
+    }
+}
