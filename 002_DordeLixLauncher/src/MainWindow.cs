@@ -67,6 +67,8 @@ public sealed partial class MainWindow : Window
         this.paths = paths;
         store = new ProfileStore(paths);
         settings = store.Load();
+        // A first start has no profiles file, so it begins with one new profile.
+        if (settings.Profiles.Count == 0) settings.Profiles.Add(new PlayerProfile());
         freshInstalls = new FreshInstallUpdateGate(store, settings);
         loaders = new XiloaderUpdateService(paths);
         var ranges = Path.Combine(Bundles, "visual-pack-ranges.json");
