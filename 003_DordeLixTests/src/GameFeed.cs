@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using DordeLix.Core;
 
 namespace DordeLix.Tests;
@@ -50,5 +49,4 @@ public sealed class GameFeed
     }
 
     public static byte[] Random(int length) => RandomNumberGenerator.GetBytes(length);
-    public static string Text(string file) => Encoding.UTF8.GetString(File.ReadAllBytes(file));
 }

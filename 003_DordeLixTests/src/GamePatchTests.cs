@@ -119,4 +119,58 @@ public class GamePatchTests : IDisposable
         Assert.Equal(["FFXiMain.dll"], Directory.GetFiles(game).Select(Path.GetFileName));
         await patcher.Plan(release, game, false);
     }
+
+    [Fact]
+    public async Task QuickVersionCheckComparesTheFingerprintFiles()
+    {
+        var versions = GameFeed.Random(64);
+        File.WriteAllBytes(InGame("FFXiVersions.dll"), versions);
+        File.WriteAllBytes(InGame("VTABLE.DAT"), [1]);
+        feed.Publish(4, "2026.9", [GameFeed.Original("FFXiVersions.dll", versions), GameFeed.Original("VTABLE.DAT", [1]), GameFeed.Original("ROM/9.DAT", [2])]);
+        var release = (await patcher.Latest())!;
+
+        var status = await GameVersionCheck.Check(release, game);
+        Assert.Equal((true, 2, "2026.9"), (status.Matches, status.FilesChecked, status.Version));
+        File.WriteAllBytes(InGame("VTABLE.DAT"), [3]);
+        Assert.False((await GameVersionCheck.Check(release, game)).Matches);
+        // Without fingerprint files only a full verify can tell.
+        await Assert.ThrowsAsync<InvalidDataException>(() => GameVersionCheck.Check(release with { Manifest = release.Manifest with { Files = [GameFeed.Original("ROM/9.DAT", [2])] } }, game));
+    }
+
+    [Fact]
+    public void ManifestAndBundleRulesRefuseWhatCouldHarmTheGameFolder()
+    {
+        var hash = new string('a', 64);
+        GamePatchManifest Verify(params GamePatchFile[] files)
+        {
+            var data = Signer.Json(new GamePatchManifest(1, 1, "v", [.. files]));
+            return GamePatchManifest.Verify(data, feed.Signer.Sign(data), feed.Signer.PublicKey);
+        }
+        Assert.Single(Verify(new GamePatchFile("ROM/1.DAT", 3, hash, [new(hash, 1), new(hash, 2)])).Files);
+        foreach (var bad in new GamePatchFile[] { new("../FFXiMain.dll", 1, hash, []), new("ROM/CON.DAT", 1, hash, []), new("USER/1.DAT", 1, hash, []), new("ROM/1.DAT", 3, hash.ToUpperInvariant(), []), new("ROM/1.DAT", 3, hash, [new(hash, 2)]) })
+            Assert.Throws<InvalidDataException>(() => Verify(bad));
+        Assert.Throws<InvalidDataException>(() => Verify(new GamePatchFile("ROM/1.DAT", 1, hash, []), new GamePatchFile("rom/1.dat", 1, hash, [])));
+        var signed = Signer.Json(new GamePatchManifest(1, 1, "v", [new("ROM/1.DAT", 1, hash, [])]));
+        Assert.Throws<InvalidDataException>(() => GamePatchManifest.Verify(signed, new Signer().Sign(signed), feed.Signer.PublicKey));
+
+        // Each chunk comes from one bundle, whose chunks make up all of its bytes.
+        var bundle = new DriveGameBundle("bundle-file-01", hash, 2, new() { [hash] = 2 });
+        Assert.Same(bundle, GamePatchBundles.Catalogue([bundle])[hash]);
+        Assert.Throws<InvalidDataException>(() => GamePatchBundles.Catalogue([bundle, bundle with { FileId = "bundle-file-02" }]));
+        Assert.Throws<InvalidDataException>(() => GamePatchBundles.Catalogue([bundle with { Bytes = 3 }]));
+    }
+
+    [Fact]
+    public async Task DriveDownloadsStayOnDriveAndRefuseConfirmationPages()
+    {
+        var routes = new Routes()
+            .On(GameDriveFeed.DownloadUri("redirected-01").ToString(), _ => new HttpResponseMessage(System.Net.HttpStatusCode.Found) { Headers = { Location = new Uri("https://files.elsewhere.example/x") } })
+            .On(GameDriveFeed.DownloadUri("html-page-01").ToString(), "<html>confirm</html>", "text/html")
+            .Drive("large-file-01", new byte[101]);
+        using var http = new HttpClient(routes);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => GameDriveFeed.ReadPublic(http, "redirected-01", 100));
+        await Assert.ThrowsAsync<IOException>(() => GameDriveFeed.ReadPublic(http, "html-page-01", 100));
+        await Assert.ThrowsAsync<InvalidDataException>(() => GameDriveFeed.ReadPublic(http, "large-file-01", 100));
+    }
 }

@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Net;
 using DordeLix.Core;
 
 namespace DordeLix.Tests;
@@ -52,5 +54,39 @@ public class TexturePackTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => packs.Import("xiview", Pack("empty", 10, 0)));
         Assert.Equal(first.Directory, packs.Installed("xiview", true)!.Directory);
         Assert.Equal([first.Directory], Directory.GetDirectories(packs.PackRoot));
+    }
+
+    [Fact]
+    public async Task PackIsDownloadedByRangeFromItsIndex()
+    {
+        // XIView's approved layout: ten files, 16,527,312 bytes.
+        var sizes = Enumerable.Repeat(1652731, 9).Append(1652733).ToArray();
+        using var bundle = new MemoryStream();
+        var files = new List<TextureRangeFile>();
+        for (var i = 0; i < sizes.Length; i++)
+        {
+            var content = Data.Filled(sizes[i], i);
+            var offset = bundle.Length;
+            using (var deflate = new DeflateStream(bundle, CompressionLevel.Fastest, leaveOpen: true)) deflate.Write(content);
+            files.Add(new($"ROM/2/{i}.DAT", offset, (int)(bundle.Length - offset), content.Length, Data.Sha(content)));
+        }
+        var bytes = bundle.ToArray();
+        var author = new TextureBundle("https://drive.usercontent.google.com/download?id=pack-bundle-01", bytes.Length, Data.Sha(bytes));
+        var index = new TextureRangeIndex(1, author.Sha256, new() { ["xiview"] = [new(0, bytes.Length, Data.Sha(bytes), files)] });
+        var routes = new Routes().On(author.Url, request =>
+        {
+            var range = request.Headers.Range!.Ranges.Single();
+            var response = Routes.Bytes(bytes[(int)range.From!.Value..((int)range.To!.Value + 1)]);
+            response.StatusCode = HttpStatusCode.PartialContent;
+            response.Content.Headers.ContentRange = new(range.From.Value, range.To.Value, bytes.Length);
+            return response;
+        });
+        using var packs = new TexturePackService(paths, routes, author, rangeIndex: index);
+
+        var install = await packs.Download("xiview");
+        Assert.Equal(10, packs.Installed("xiview", true)!.Files.Count);
+        Assert.Equal(Data.Sha(Data.Filled(sizes[3], 3)), install.Files.Single(f => f.Path == "ROM/2/3.DAT").Sha256);
+        // The prepared archive and the cached ranges go once the pack is in place.
+        Assert.Empty(Directory.GetFiles(paths.Downloads));
     }
 }
