@@ -33,11 +33,7 @@ public sealed partial class MainWindow
         page.Children.Add(Row(new TextBlock { Text = "Install folder", VerticalAlignment = VerticalAlignment.Center }, installFolder));
         page.Children.Add(Row(
             Action("Download and install", (progress, ct) => InstallClient(null, progress, ct)),
-            Action("Install downloaded archive", async (progress, ct) =>
-            {
-                var dialog = new OpenFileDialog { Filter = "Client archive (*.zip)|*.zip" };
-                if (dialog.ShowDialog(this) == true) await InstallClient(dialog.FileName, progress, ct);
-            })));
+            Action("Install downloaded archive", async (progress, ct) => { if (ChooseArchive() is { } file) await InstallClient(file, progress, ct); })));
         page.Children.Add(Row(downloadPage, Link("Official download page ↗", GameClientService.OfficialDownloadPage)));
 
         var locate = new Button { Content = "Locate game", Padding = new Thickness(14, 5, 14, 5) };
@@ -47,6 +43,12 @@ public sealed partial class MainWindow
         page.Children.Add(Row(locate));
         ShowGame();
         return page;
+    }
+
+    private string? ChooseArchive()
+    {
+        var dialog = new OpenFileDialog { Title = "Choose the downloaded client archive", Filter = "Client archive (*.zip)|*.zip" };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using DordeLix.Core;
-using Microsoft.Win32;
 
 namespace DordeLix.Launcher;
 
@@ -116,12 +115,7 @@ public sealed partial class MainWindow
                         "DordeLix game repair", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                     if (answer == MessageBoxResult.Cancel) return;
                     string? file = null;
-                    if (answer == MessageBoxResult.Yes)
-                    {
-                        var dialog = new OpenFileDialog { Filter = "Client archive (*.zip)|*.zip" };
-                        if (dialog.ShowDialog(this) != true) return;
-                        file = dialog.FileName;
-                    }
+                    if (answer == MessageBoxResult.Yes && (file = ChooseArchive()) is null) return;
                     downloaded = file is null;
                     archive = new GameRepairArchive(await client.PrepareArchive(file, progress, ct), client.Package);
                 }
