@@ -70,7 +70,7 @@ public sealed partial class TexturePackService
             string? previous = null;
             // A damaged old receipt only means there is no old folder to clean up.
             try { previous = Installed(definition.Id)?.Directory; }
-            catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException or OverflowException) { }
+            catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException or OverflowException or ArgumentException) { }
             var install = new TextureInstall(definition.Id, directory, total, source, files, patchVersion);
             var pointer = Pointer(definition.Id);
             NoLinks(pointer);
