@@ -74,24 +74,34 @@ public class GamePatchTests : IDisposable
     }
 
     [Fact]
-    public async Task ApplyRefusesWhatChangedSinceStagingAndKeepsEveryFile()
+    public async Task ApplyUndoesAPartWayFailureAndRefusesWhatChangedSinceTheCheck()
     {
         var main = GameFeed.Random(3000);
         var dat = GameFeed.Random(100);
-        feed.Publish(2, "2026.10", [feed.Loose("FFXiMain.dll", main, 1000), feed.Loose("ROM/0/0.DAT", dat, 1000)]);
-        var plan = await patcher.Plan((await patcher.Latest())!, game, false);
+        var receipt = InGame(GamePatchService.ReceiptName);
+        File.WriteAllBytes(receipt, Signer.Json(new GamePatchReceipt(1, "2026.9", new string('b', 64))));
+        var before = File.ReadAllBytes(receipt);
+        feed.Publish(2, "2026.10", [feed.Loose("ROM/0/0.DAT", dat, 1000), feed.Loose("FFXiMain.dll", main, 1000), feed.Loose("ROM/1.DAT", [5], 1)]);
+        var release = (await patcher.Latest())!;
+        // A folder where a file must go is a conflict, and the plan cannot apply.
+        Directory.CreateDirectory(InGame("ROM/1.DAT"));
+        var conflicted = await patcher.Plan(release, game, false);
+        Assert.Equal(["ROM/1.DAT"], conflicted.Conflicts);
+        Assert.False(conflicted.CanApply);
+        Directory.Delete(InGame("ROM/1.DAT"));
+        var plan = await patcher.Plan(release, game, false);
         await patcher.Stage(plan, null, null);
-        var staged = Path.Combine(helper.Downloads, "game-" + Data.Sha(main) + ".file");
-        File.WriteAllBytes(staged, GameFeed.Random(3000));
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => patcher.Apply(patcher.Select(plan), game, false));
+        // The last file cannot be written beside its target after the first two were.
+        Directory.CreateDirectory(InGame("ROM/1.DAT.dordelix-new"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => patcher.Apply(patcher.Select(plan), game, false));
         Assert.Equal([1, 2, 3], File.ReadAllBytes(InGame("FFXiMain.dll")));
         Assert.False(File.Exists(InGame("ROM/0/0.DAT")));
-        Assert.False(File.Exists(InGame(GamePatchService.JournalName)));
+        Assert.Equal(before, File.ReadAllBytes(receipt));
+        Assert.Equal([GamePatchService.ReceiptName, "FFXiMain.dll"], Directory.GetFiles(game).Select(Path.GetFileName).Order());
 
         // A game file that changed after the check no longer matches the selection.
-        await patcher.Stage(plan, null, null);
-        Directory.CreateDirectory(InGame("ROM/0"));
+        Directory.Delete(InGame("ROM/1.DAT.dordelix-new"));
         File.WriteAllBytes(InGame("ROM/0/0.DAT"), dat);
         await Assert.ThrowsAsync<InvalidDataException>(() => patcher.Apply(patcher.Select(plan), game, false));
         Assert.Equal([1, 2, 3], File.ReadAllBytes(InGame("FFXiMain.dll")));

@@ -24,17 +24,19 @@ public class ProfileTests : IDisposable
     {
         var store = new ProfileStore(paths);
         var settings = store.Load();
-        settings.Profiles.Add(new PlayerProfile { Username = "Adventurer" });
+        settings.Profiles.Add(new PlayerProfile { Username = "Wanderer" });
         settings.Profiles[0].EnabledModules.Add("distance");
         settings.Profiles[0].EnabledTexturePacks.Add("xiview");
         store.Save(settings);
+        var previous = File.ReadAllBytes(paths.SettingsFile);
+        settings.Profiles[0].Username = "Adventurer";
         store.Save(settings);
 
         var loaded = store.Load().Profiles.Single();
         Assert.Equal("Adventurer", loaded.Username);
         Assert.Contains("DISTANCE", loaded.EnabledModules);
         Assert.Contains("XiView", loaded.EnabledTexturePacks);
-        Assert.True(File.Exists(paths.SettingsFile + ".bak"));
+        Assert.Equal(previous, File.ReadAllBytes(paths.SettingsFile + ".bak"));
 
         // A damaged file is refused and kept as it is; a bad profile is never written.
         File.WriteAllText(paths.SettingsFile, "{\"schema\":1,\"profiles\":[{\"id\":\"x\"}]}");

@@ -33,6 +33,14 @@ public class TexturePackTests : IDisposable
         var ini = File.ReadAllText(Path.Combine(runtime, "config", "pivot", config + ".ini"));
         Assert.Contains("0=" + Path.GetFileName(install.Directory) + "\n", ini);
         Assert.Contains("root_path=" + packs.PackRoot + "\n", ini);
+
+        // A new import replaces the install and its folder, even past a damaged old receipt.
+        var second = await packs.Import("xiview", Pack("mod", 100, 200));
+        Assert.Equal([second.Directory], Directory.GetDirectories(packs.PackRoot));
+        Assert.Equal(second.Directory, packs.Installed("xiview", true)!.Directory);
+        File.WriteAllText(Path.Combine(paths.Textures, "xiview.json"), "{\"directory\":null}");
+        var third = await packs.Import("xiview", Pack("mod", 100, 200));
+        Assert.Equal(third.Directory, packs.Installed("xiview", true)!.Directory);
     }
 
     [Fact]
