@@ -61,8 +61,15 @@ public sealed partial class MainWindow
         using var client = new GameClientService(paths, ClientPackage.Load(Bundles));
         var archive = await client.PrepareArchive(file, progress, ct);
         progress.Report(new UpdateProgress("Waiting for the Windows administrator prompt…"));
-        if (await Helper("--install-client=" + destination, "--client-archive=" + archive) != 0)
-            throw new InvalidOperationException("The game was not installed; the installer showed why. Your archive was kept.");
+        var code = await Helper("--install-client=" + destination, "--client-archive=" + archive);
+        // The installer keeps a finished client whose Windows registration failed; the destination
+        // was new, so a client there is this install and is recorded for Registry fix.
+        if (code != 0)
+        {
+            try { GameService.ValidateInstallDirectory(destination); }
+            catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or Win32Exception)
+            { throw new InvalidOperationException("The game was not installed; the installer showed why. Your archive was kept."); }
+        }
         settings.ClientInstallDirectory = destination;
         settings.GameDirectory = Path.Combine(destination, "FINAL FANTASY XI");
         settings.PlayOnlineDirectory = Path.Combine(destination, "PlayOnlineViewer");
@@ -71,7 +78,8 @@ public sealed partial class MainWindow
         if (file is null) client.CleanupDownloadedArchive();
         ShowGame();
         ShowRegistry();
-        progress.Report(new UpdateProgress("FINAL FANTASY XI is installed. Open Updates and choose Check & install game updates before playing.", 100));
+        progress.Report(code == 0 ? new UpdateProgress("FINAL FANTASY XI is installed. Open Updates and choose Check & install game updates before playing.", 100)
+            : new UpdateProgress("FINAL FANTASY XI is installed, but its Windows registration did not finish. Open Registry fix and choose Finish / repair Windows registration.", -1));
     }
 
     private void LocateGame()
