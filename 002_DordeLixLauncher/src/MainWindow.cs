@@ -180,20 +180,21 @@ public sealed partial class MainWindow : Window
         var add = new Button { Content = "New", Padding = new Thickness(12, 3, 12, 3) };
         var remove = new Button { Content = "Delete", Padding = new Thickness(12, 3, 12, 3) };
         profileList.ItemsSource = settings.Profiles;
+        // The boxes show the chosen profile before the save, which may refuse another profile's value.
         profileList.SelectionChanged += (_, _) =>
         {
             if (profileList.SelectedItem is not PlayerProfile chosen || chosen.Id == settings.SelectedProfileId) return;
             settings.SelectedProfileId = chosen.Id;
-            Save();
             ShowProfile();
+            Save();
         };
         add.Click += (_, _) =>
         {
             var profile = new PlayerProfile { Name = "Adventurer " + (settings.Profiles.Count + 1) };
             settings.Profiles.Add(profile);
             settings.SelectedProfileId = profile.Id;
-            Save();
             ShowProfile();
+            Save();
         };
         // The last profile stays, so there is always one to play with.
         remove.Click += (_, _) =>
@@ -202,8 +203,8 @@ public sealed partial class MainWindow : Window
             if (MessageBox.Show(this, $"Delete the profile {Profile.Name}?", "DordeLix", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             settings.Profiles.Remove(Profile);
             settings.SelectedProfileId = settings.Profiles[0].Id;
-            Save();
             ShowProfile();
+            Save();
         };
         profileName.LostFocus += (_, _) => { if (profileName.Text != Profile.Name) { Profile.Name = profileName.Text; Save(); profileList.Items.Refresh(); } };
         username.LostFocus += (_, _) => { if (username.Text != Profile.Username) { Profile.Username = username.Text.Trim(); Save(); } };
