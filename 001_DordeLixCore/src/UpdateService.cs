@@ -27,7 +27,7 @@ public sealed class UpdateService : IDisposable
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DordeLix-Launcher/" + LauncherUpdateService.CurrentVersion);
     }
 
-    public ActiveInstall? Active()
+    public ActiveInstall? Active(bool requireRuntime = true)
     {
         if (!File.Exists(paths.ActiveFile)) return null;
         var active = JsonSerializer.Deserialize<ActiveInstall>(File.ReadAllBytes(paths.ActiveFile), Json.Options)
@@ -36,7 +36,7 @@ public sealed class UpdateService : IDisposable
         // The folder name must look like rNNN-xxxxxxxx, the form produced at install time, so a
         // hand-edited state file cannot point elsewhere.
         if (!Regex.IsMatch(Path.GetFileName(active.Directory), "^r[0-9]+-[a-f0-9]{8}$")) throw new InvalidDataException("Invalid runtime location.");
-        if (!File.Exists(Path.Combine(active.Directory, "Ashita-cli.exe")))
+        if (requireRuntime && !File.Exists(Path.Combine(active.Directory, "Ashita-cli.exe")))
             throw new InvalidDataException("Your Ashita installation needs repair. Choose Check for updates.");
         return active;
     }
@@ -130,7 +130,8 @@ public sealed class UpdateService : IDisposable
             var raw = File.ReadAllBytes(Path.Combine(bundleDirectory, "channel.json"));
             var signature = File.ReadAllText(Path.Combine(bundleDirectory, "channel.sig"));
             var bundled = Verify(raw, signature);
-            var active = Active();
+            // An install that lost Ashita-cli.exe still names the release to repair it from.
+            var active = Active(requireRuntime: false);
             if (active is null) return (bundled, raw, signature);
             var installedRaw = File.ReadAllBytes(Path.Combine(active.Directory, "release.json"));
             var installedSignature = File.ReadAllText(Path.Combine(active.Directory, "release.sig"));
@@ -148,12 +149,13 @@ public sealed class UpdateService : IDisposable
         try
         {
             var release = await Latest(progress, ct);
-            var active = Active();
+            // An install that lost Ashita-cli.exe is reinstalled here, as Active's repair message advises.
+            var active = Active(requireRuntime: false);
             // Revision may never go backwards, even when the feed itself serves a validly signed
             // older release.
             if (active is not null && release.Manifest.Revision < active.Revision)
                 throw new InvalidDataException("An older update was rejected. Your current version is retained.");
-            if (active is not null && release.Manifest.Revision == active.Revision)
+            if (active is not null && release.Manifest.Revision == active.Revision && File.Exists(Path.Combine(active.Directory, "Ashita-cli.exe")))
             {
                 var installed = InstalledManifest()!;
                 try {

@@ -80,6 +80,15 @@ public class RuntimeTests : IDisposable
         Assert.Equal([7], File.ReadAllBytes(Path.Combine(second.Directory, "config/addons/distance/settings.lua")));
         Assert.Equal(2, updates.InstalledManifest()!.Revision);
         Assert.Contains(first.Directory, File.ReadAllText(paths.ActiveFile + ".previous"));
+
+        // An install that lost Ashita-cli.exe is repaired by Check for updates, even offline.
+        File.Delete(Path.Combine(second.Directory, "Ashita-cli.exe"));
+        Assert.Throws<InvalidDataException>(() => updates.Active());
+        using (var offline = new UpdateService(paths, bundles, signer.PublicKey, new Uri(GameFeed.Feed), new Routes()))
+            Assert.Equal(2, (await offline.EnsureInstalled(false)).Revision);
+        var repaired = updates.Active()!;
+        Assert.NotEqual(second.Directory, repaired.Directory);
+        Assert.Equal([7], File.ReadAllBytes(Path.Combine(repaired.Directory, "config/addons/distance/settings.lua")));
     }
 
     [Fact]
