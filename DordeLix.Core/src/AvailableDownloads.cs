@@ -32,7 +32,7 @@ public sealed class TextureArchiveSource
     {
         TexturePackDefinition definition=TexturePackService.Definition(id);
         if(index.Schema!=1||index.BundleSha256!=bundle.Sha256||!index.Packs.TryGetValue(id,out List<TextureRange>? ranges)||ranges.Count<1||ranges.Count>1000)throw new InvalidDataException("The visual pack download index needs a launcher update.");
-        HashSet<string> paths=new(StringComparer.OrdinalIgnoreCase);long total=0,previous=0;
+        HashSet<string> seen=new(StringComparer.OrdinalIgnoreCase);long total=0,previous=0;
         foreach(TextureRange range in ranges)
         {
             // Ranges must be in ascending, non-overlapping order and lie wholly inside the bundle;
@@ -44,12 +44,12 @@ public sealed class TextureArchiveSource
             // span must end within the range. Paths are matched case-insensitively, so a duplicate
             // in any letter case is refused across the whole pack.
             foreach(TextureRangeFile file in range.Files)
-                if(!Regex.IsMatch(file.Path,@"^ROM(?:[2-9]|[1-9][0-9])?/[0-9]{1,4}/[0-9]{1,4}\.DAT$",RegexOptions.IgnoreCase)||!paths.Add(file.Path)||file.Offset<cursor||file.CompressedBytes<1||file.Offset>previous-file.CompressedBytes||file.Bytes<1||file.Bytes>256*1024*1024||!Hash(file.Sha256))throw new InvalidDataException("Invalid visual pack file index.");
+                if(!Regex.IsMatch(file.Path,@"^ROM(?:[2-9]|[1-9][0-9])?/[0-9]{1,4}/[0-9]{1,4}\.DAT$",RegexOptions.IgnoreCase)||!seen.Add(file.Path)||file.Offset<cursor||file.CompressedBytes<1||file.Offset>previous-file.CompressedBytes||file.Bytes<1||file.Bytes>256*1024*1024||!Hash(file.Sha256))throw new InvalidDataException("Invalid visual pack file index.");
                 else {cursor=file.Offset+file.CompressedBytes;total=checked(total+file.Bytes);}
         }
         // The file count and uncompressed total must equal the pack definition exactly, so an
         // index that drops or adds files is refused before any download.
-        if(paths.Count!=definition.ExpectedFiles||total!=definition.ExpectedBytes)throw new InvalidDataException("The visual pack index is incomplete.");
+        if(seen.Count!=definition.ExpectedFiles||total!=definition.ExpectedBytes)throw new InvalidDataException("The visual pack index is incomplete.");
         return ranges;
     }
     private static bool Hash(string value)=>Regex.IsMatch(value,"^[a-f0-9]{64}$");

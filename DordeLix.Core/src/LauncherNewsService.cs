@@ -28,17 +28,17 @@ var signedLocator=await get("game-drive.json",4096);
 var locator=GameDriveFeed.VerifyLocator(signedLocator,Encoding.UTF8.GetString(await get("game-drive.sig",2048)),key);
 var bytes=await GameDriveFeed.ReadPublic(http,locator.IndexFileId,16*1024*1024,ct);
 var parsed=GameDriveFeed.VerifyIndex(bytes,key);
-var exchange=this.Cached();
+var cached=Cached();
 // A lifted GameRelease revision is null when either side has no release, so the comparison is
 // false and only the news revision can reject the feed.
-if(exchange!=null&&(parsed.NewsRevision<exchange.NewsRevision||parsed.GameRelease?.Revision<exchange.GameRelease?.Revision))
+if(cached!=null&&(parsed.NewsRevision<cached.NewsRevision||parsed.GameRelease?.Revision<cached.GameRelease?.Revision))
 throw new InvalidDataException("An older launcher news feed was rejected.");
 // The raw verified bytes are cached rather than the parsed object, so Cached can check the
 // signature again on every offline read.
 AtomicFile.Write(Cache,bytes);return new(parsed,DateTimeOffset.UtcNow);
 }
 
-/// <summary>Returns the newest verified cached exchange index for offline messaging.</summary>
+/// <summary>Returns the newest verified cached index for offline messaging.</summary>
 public DriveGameIndex?Cached(){try{return File.Exists(Cache)&&new FileInfo(Cache).Length<=16*1024*1024?
 GameDriveFeed.VerifyIndex(File.ReadAllBytes(Cache),key):null;}catch(Exception ex)when(ex is IOException or System.Security.Cryptography.CryptographicException
 or FormatException or JsonException or InvalidDataException){return null;}}

@@ -170,7 +170,7 @@ public sealed partial class TexturePackService : IDisposable
             // partial file's length is subtracted, clamped so an oversized partial counts as zero
             // remaining. Example: a bundle of 3,656,454,056 bytes with 1,000,000,000 already in
             // the partial leaves 2,656,454,056.
-            long completedByte = File.Exists(CachedArchive) && new FileInfo(CachedArchive).Length == bundle.Bytes ? 0 :
+            long remainingBytes = File.Exists(CachedArchive) && new FileInfo(CachedArchive).Length == bundle.Bytes ? 0 :
                 bundle.Bytes - Math.Min(bundle.Bytes, File.Exists(partial) ? new FileInfo(partial).Length : 0);
             var localPatch = id == "xiview" ? xiviewPatch : null;
             // With an independent source, space is reserved for the pack twice plus every
@@ -178,7 +178,7 @@ public sealed partial class TexturePackService : IDisposable
             // the patched result size for XIView) plus the remaining download.
             NeedSpace(independent is not null
                 ? definition.ExpectedBytes * 2 + independent.Files(id).Sum(file => file.CompressedBytes)
-                : (localPatch is null ? definition.ExpectedBytes : localPatch.ResultBytes) + completedByte);
+                : (localPatch is null ? definition.ExpectedBytes : localPatch.ResultBytes) + remainingBytes);
             // The patch is opened and hash-checked before any download, so a damaged bundled patch
             // fails without spending gigabytes of network traffic.
             using var patchArchive = localPatch is null ? null : await OpenPatch(localPatch, ct);
@@ -400,11 +400,10 @@ public sealed partial class TexturePackService : IDisposable
                     if (Directory.Exists(item)) Scan(item);
                     else if (item.EndsWith(".dat", StringComparison.OrdinalIgnoreCase))
                     {
-                        var path = item;
-                        var length = new FileInfo(path).Length;
+                        var length = new FileInfo(item).Length;
                         // The open delegate rechecks for links at read time because the file may
                         // be replaced after scanning.
-                        inputs.Add(new(DatPath(Path.GetRelativePath(root, path)), length, () => { NoLinks(path); return File.OpenRead(path); }));
+                        inputs.Add(new(DatPath(Path.GetRelativePath(root, item)), length, () => { NoLinks(item); return File.OpenRead(item); }));
                     }
                 }
             }
@@ -435,15 +434,15 @@ public sealed partial class TexturePackService : IDisposable
         // not characters that can terminate or reinterpret the value itself.
         if (root.Any(c => char.IsControl(c) || c is '"' or '#' or ';'))
             throw new ArgumentException("The visual pack folder path contains unsupported INI characters.");
-        var id2 = "cxi-" + profile.Id;
+        var configName = "cxi-" + profile.Id;
         // Overlays are numbered from 0 in that order, for example 0=xiview-… and 1=nexthd-…. Only
         // directory names are written, relative to root_path.
         var ini = "[settings]\ndebug_log=false\nredirect_fopens=true\nroot_path=" + root + "\n" +
             "[overlays]\n" + string.Join("\n", packs.Select((name, i) => i + "=" + name)) + "\n" +
             "[cache]\nenabled=false\n";
         // The BOM-less UTF-8 is written atomically so a crash never leaves a half-written config.
-        AtomicFile.Write(Path.Combine(runtime, "config", "pivot", id2 + ".ini"), new UTF8Encoding(false).GetBytes(ini));
-        return id2;
+        AtomicFile.Write(Path.Combine(runtime, "config", "pivot", configName + ".ini"), new UTF8Encoding(false).GetBytes(ini));
+        return configName;
     }
     public void ClearDownloadCache()
     {
@@ -479,7 +478,7 @@ public sealed partial class TexturePackService : IDisposable
             // kept for a retry.
             var install = Installed(id, true);
             if (install is null) return false;
-            var legacy = File.Exists(CachedArchive) || File.Exists(CachedArchive + ".partial");
+            var reclaimed = File.Exists(CachedArchive) || File.Exists(CachedArchive + ".partial");
             if (independent is not null)
             {
                 // The install is recorded first so Completed can confirm this directory before the
@@ -487,7 +486,7 @@ public sealed partial class TexturePackService : IDisposable
                 if (justInstalled) independent.MarkInstalled(id, install.Directory);
                 if (independent.Completed(id, install.Directory))
                 {
-                    legacy |= File.Exists(independent.Archive(id));
+                    reclaimed |= File.Exists(independent.Archive(id));
                     independent.Clear(id);
                 }
             }
@@ -496,7 +495,7 @@ public sealed partial class TexturePackService : IDisposable
                 NoLinks(file);
                 if (File.Exists(file)) File.Delete(file);
             }
-            return legacy;
+            return reclaimed;
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException
             or OverflowException)

@@ -48,14 +48,14 @@ internal sealed class WindowsRegistrationTreeStore : IRegistrationTreeStore
 
         // Parents are created before their children, and existing values with the same name are
         // overwritten, not cleared first.
-        void Populate(string i, RegistrationTree node)
+        void Populate(string keyPath, RegistrationTree node)
         {
-            using var key = root.CreateSubKey(i, writable: true);
+            using var key = root.CreateSubKey(keyPath, writable: true);
             foreach (var value in node.Values)
                 key.SetValue(value.Name, value.RestoreValue(), value.Kind);
 
             foreach (var child in node.Children)
-                Populate(i + @"\" + child.Key, child.Value);
+                Populate(keyPath + @"\" + child.Key, child.Value);
         }
     }
 
