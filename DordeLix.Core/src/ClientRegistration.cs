@@ -79,7 +79,7 @@ public static class ClientRegistration
     {
         string? previous = null;
         try { if (!string.IsNullOrWhiteSpace(settings.GameDirectory)) previous = Path.GetDirectoryName(Path.GetFullPath(settings.GameDirectory)); } catch (Exception ex) when (ex is ArgumentException || ex is IOException) { }
-        foreach (var c in new[] { standardRoot ?? @"C:\Program Files (x86)\PlayOnline\SquareEnix", previous, settings.ClientInstallDirectory, legacyRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Games", "DordeLix", "Client", "SquareEnix") })
+        foreach (var c in new[] { standardRoot ?? GameService.DefaultInstallDirectory, previous, settings.ClientInstallDirectory, legacyRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Games", "DordeLix", "Client", "SquareEnix") })
             if (!string.IsNullOrWhiteSpace(c)) { try { return Path.GetDirectoryName(GameService.ValidateInstallDirectory(c).Ffxi); } catch (Exception ex) when (ex is ArgumentException || ex is IOException || ex is UnauthorizedAccessException || ex is Win32Exception) { } }
         return null;
     }

@@ -58,7 +58,7 @@ public sealed partial class TexturePackService : IDisposable
         {
             Timeout = TimeSpan.FromHours(4)
         };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("DordeLix-Launcher/0.1.24");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("DordeLix-Launcher/" + LauncherUpdateService.CurrentLabel);
         if (rangeIndex is not null)
             independent = new(paths, http, this.bundle, rangeIndex);
     }

@@ -65,7 +65,7 @@ public sealed class XiloaderUpdateService : IDisposable
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         using var tcp = new TcpClient();
-        await tcp.ConnectAsync("dordelix.com", 54231, timeout.Token);
+        await tcp.ConnectAsync(GameService.Server, 54231, timeout.Token);
         // Disposing the socket on cancellation is what unblocks the synchronous TLS reads below,
         // since they take no token; the ten-second limit therefore also bounds a silent server.
         using var registration = timeout.Token.Register(tcp.Dispose);
@@ -374,7 +374,7 @@ public sealed class XiloaderUpdateService : IDisposable
             [ProtocolVersion.TLSv13, ProtocolVersion.TLSv12];
 
         protected override IList<ServerName> GetSniServerNames() => [
-            new ServerName(NameType.host_name, Encoding.ASCII.GetBytes("dordelix.com"))
+            new ServerName(NameType.host_name, Encoding.ASCII.GetBytes(GameService.Server))
         ];
 
         public override TlsAuthentication GetAuthentication() => new ProbeAuthentication();
@@ -395,7 +395,7 @@ public sealed class XiloaderUpdateService : IDisposable
             using var chain = new X509Chain();
             for (var i = 1; i < certificate.Length; ++i)
                 chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(certificate.GetCertificateAt(i).GetEncoded()));
-            if (!leaf.GetNameInfo(X509NameType.DnsName, false).Equals("dordelix.com", StringComparison.OrdinalIgnoreCase)
+            if (!leaf.GetNameInfo(X509NameType.DnsName, false).Equals(GameService.Server, StringComparison.OrdinalIgnoreCase)
                 || !chain.Build(leaf))
                 throw new TlsFatalAlert(AlertDescription.bad_certificate);
         }
