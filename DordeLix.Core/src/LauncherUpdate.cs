@@ -47,7 +47,7 @@ public sealed class LauncherUpdateService:IDisposable
  /// <summary>Launcher version shown in diagnostics and used in its update identity.</summary>
  public static string CurrentLabel=>CurrentVersion.ToString(3);
 
- /// <summary>Constructor.</summary>
+ /// <summary>Reads launcher releases from the HTTPS feed, signed with the release key.</summary>
  public LauncherUpdateService(LauncherPaths paths,string publicKey,Uri feed,HttpMessageHandler?handler=null)
  {
   // Redirects are turned off by default, so each hop of an installer download is checked by host
@@ -70,7 +70,7 @@ public sealed class LauncherUpdateService:IDisposable
   release.Validate();return release;
  }
 
- /// <summary>Check.</summary>
+ /// <summary>Downloads and verifies the feed's launcher release, launcher-direct.json before launcher.json.</summary>
  public async Task<LauncherRelease>Check(CancellationToken ct=default)
  {
   using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(12));
@@ -90,7 +90,7 @@ public sealed class LauncherUpdateService:IDisposable
  /// <summary>Get the local filesystem path for the downloaded installer.</summary>
  public string InstallerPath(LauncherRelease release)=>Path.Combine(paths.Downloads,"launcher-"+release.Sha256+".exe");
 
- /// <summary>Match.</summary>
+ /// <summary>Whether the file has the release's installer size and SHA-256.</summary>
  public async Task<bool>Matches(string file,LauncherRelease release,CancellationToken ct=default)
  {if(!File.Exists(file)||new FileInfo(file).Length!=release.InstallerBytes)return false;
   await using var input=File.OpenRead(file);
@@ -98,7 +98,7 @@ public sealed class LauncherUpdateService:IDisposable
   // that Validate requires.
   return Convert.ToHexString(await SHA256.HashDataAsync(input,ct)).Equals(release.Sha256,StringComparison.OrdinalIgnoreCase);}
 
- /// <summary>Download.</summary>
+ /// <summary>Downloads a newer release's installer and returns the path of the verified file.</summary>
  public async Task<string> Download(LauncherRelease release,IProgress<UpdateProgress>?progress=null,CancellationToken ct=default)
  {
   // Running an older or equal installer is refused before the gate is taken, so a rejected release
@@ -163,13 +163,13 @@ public sealed class LauncherUpdateService:IDisposable
   }finally{try{if(File.Exists(partial))File.Delete(partial);}finally{gate.Release();}}
  }
 
- /// <summary>Installer start info.</summary>
+ /// <summary>Start info for the installer: run through the shell, installing into the application folder.</summary>
  public static ProcessStartInfo InstallerStartInfo(string installer,string applicationDirectory)
  {var directory=PhysicalPaths.Resolve(applicationDirectory);
   return new(PhysicalPaths.Resolve(installer))
  {UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(installer)!,
   Arguments=GameService.QuoteArgument("/DIR="+directory)};}
 
- /// <summary>Dispose.</summary>
+ /// <summary>Releases the launcher-update HTTP client.</summary>
  public void Dispose()=>http.Dispose();
 }

@@ -8,13 +8,12 @@ using DordeLix.Core;
 
 namespace DordeLix.Launcher;
 
-/// <summary>Elevated full-install window.</summary>
+/// <summary>
+/// Elevated window that installs the game from an archive, then registers it, and reports 0 or 1 to
+/// the caller.
+/// </summary>
 public sealed class ClientInstallWindow : Window
 {
-    /// <summary>
-    /// Elevated window that installs the game from an archive, then registers it, and reports 0 or
-    /// 1 to the caller.
-    /// </summary>
     private readonly string destination, archive;
     private readonly ClientPackage package;
     private readonly CancellationTokenSource cancel = new();
