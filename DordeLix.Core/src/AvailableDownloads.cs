@@ -24,7 +24,7 @@ public sealed class TextureArchiveSource
     public static TextureRangeIndex Load(string file)=>JsonSerializer.Deserialize<TextureRangeIndex>(File.ReadAllBytes(file),Json.Options)??throw new InvalidDataException("Missing visual pack download index.");
     public string Archive(string id){TexturePackService.Definition(id);return Path.Combine(paths.Downloads,id+"-"+bundle.Sha256+".zip");}
     private string Completion(string id){return Archive(id)+".installed";}
-    public void MarkInstalled(string id, string directory) { Ordinary(Completion(id)); AtomicFile.Write(Completion(id), System.Text.Encoding.UTF8.GetBytes(directory)); }
+    public void MarkInstalled(string id, string directory) { Ordinary(Completion(id)); AtomicFile.Write(Completion(id), Encoding.UTF8.GetBytes(directory)); }
     public bool Completed(string id, string directory) { string file = Completion(id); Ordinary(file); return File.Exists(file) && new FileInfo(file).Length < 32 * 1024 && File.ReadAllText(file) == directory; }
     private string Chunk(TextureRange range)=>Path.Combine(paths.Downloads,"visual-range-"+range.Sha256+".part");
     public List<TextureRangeFile> Files(string id)=>Ranges(id).SelectMany(range=>range.Files).ToList();

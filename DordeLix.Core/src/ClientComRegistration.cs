@@ -85,7 +85,7 @@ public sealed record RegistrationTree(List<RegistrationValue> Values, Dictionary
 /// <param name="Hive">The registry root, either local machine or current user.</param>
 /// <param name="Path">The full root-relative key path used exactly for restore.</param>
 /// <param name="Tree">The complete tree, or null when the root was absent.</param>
-public sealed record RegistrationKey(Microsoft.Win32.RegistryHive Hive, string Path, RegistrationTree? Tree);
+public sealed record RegistrationKey(RegistryHive Hive, string Path, RegistrationTree? Tree);
 
 /// <summary>Replaces all configured client registration trees and restores exact snapshots.</summary>
 [SupportedOSPlatform("windows")]
@@ -135,7 +135,7 @@ public sealed class RegistrationReplacement(IRegistrationTreeStore store)
         // than emitting a file that would import differently.
         static string Escape(string s) => s.Any(p => p is '\0' or '\n' or '\r') ? throw new InvalidDataException("A registry name cannot be exported safely.") : s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         static string Hex(byte[] data) => string.Join(",", data.Select(x => x.ToString("x2")));
-        var output = new System.Text.StringBuilder("Windows Registry Editor Version 5.00\r\n\r\n");
+        var output = new StringBuilder("Windows Registry Editor Version 5.00\r\n\r\n");
 
         void Tree(string path, RegistrationTree tree)
         {
