@@ -22,10 +22,10 @@ public async Task<LauncherNewsSnapshot> Read(CancellationToken ct=default)
 // The 45 second limit covers every request in this read, while the client timeout of 40 seconds
 // applies to each request alone.
 using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(45));ct=timeout.Token;
-async Task<byte[]>get(string name,int max){using var r=await http.GetAsync(new Uri(feed,name),HttpCompletionOption.ResponseHeadersRead,ct);
+async Task<byte[]>Get(string name,int max){using var r=await http.GetAsync(new Uri(feed,name),HttpCompletionOption.ResponseHeadersRead,ct);
 r.EnsureSuccessStatusCode();return await Network.ReadBounded(r.Content,max,ct);}
-var signedLocator=await get("game-drive.json",4096);
-var locator=GameDriveFeed.VerifyLocator(signedLocator,Encoding.UTF8.GetString(await get("game-drive.sig",2048)),key);
+var signedLocator=await Get("game-drive.json",4096);
+var locator=GameDriveFeed.VerifyLocator(signedLocator,Encoding.UTF8.GetString(await Get("game-drive.sig",2048)),key);
 var bytes=await GameDriveFeed.ReadPublic(http,locator.IndexFileId,16*1024*1024,ct);
 var parsed=GameDriveFeed.VerifyIndex(bytes,key);
 var cached=Cached();
