@@ -52,18 +52,18 @@ public sealed record ClientPackage(
 
     public static string RelativePath(string path)
     {
-        var p = path.Split('/');
-        bool rootOk = p.Length >= 2 && (p[0] == "FINAL FANTASY XI" || p[0] == "PlayOnlineViewer");
+        var parts = path.Split('/');
+        bool rootOk = parts.Length >= 2 && (parts[0] == "FINAL FANTASY XI" || parts[0] == "PlayOnlineViewer");
         // Rejects empty, "." and ".." segments, trailing dots or spaces, control and reserved
         // characters, and device names such as "CON" or "com1.txt", so every path stays inside one
         // of the two roots on Windows.
-        bool invalid = !rootOk || path.Length > 180 || p.Any(part => part.Length == 0 || part == "." || part == ".." ||
+        bool invalid = !rootOk || path.Length > 180 || parts.Any(part => part.Length == 0 || part == "." || part == ".." ||
             part.EndsWith('.') || part.EndsWith(' ') || part.Any(c => c < 32 || "\\:<>\"|?*".Contains(c)) ||
             Regex.IsMatch(part, "^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\\.|$)", RegexOptions.IgnoreCase));
         if (invalid) throw new InvalidDataException("Invalid game client file path.");
         // The second segment is compared case-insensitively, so "USER" and "usr" in any casing are
         // refused.
-        if (p[1].Equals("USER", StringComparison.OrdinalIgnoreCase) || p[1].Equals("usr", StringComparison.OrdinalIgnoreCase))
+        if (parts[1].Equals("USER", StringComparison.OrdinalIgnoreCase) || parts[1].Equals("usr", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Player data cannot be bundled in the game client.");
         return path;
     }
